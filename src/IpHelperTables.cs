@@ -38,13 +38,13 @@ internal static class IpHelperTables
 
     public static IReadOnlyList<TcpEndpoint> GetTcp4()
     {
-        var ptr = nint.Zero;
+        var ptr = IntPtr.Zero;
         try
         {
             var size = 0;
             // A null buffer with size 0 makes the call write the needed byte count into size; the
             // true argument asks for a sorted table.
-            var result = GetExtendedTcpTable(nint.Zero, ref size, true, AF_INET, TCP_TABLE_OWNER_PID_ALL, 0);
+            var result = GetExtendedTcpTable(IntPtr.Zero, ref size, true, AF_INET, TCP_TABLE_OWNER_PID_ALL, 0);
             if (result != ERROR_INSUFFICIENT_BUFFER && result != 0)
                 throw new InvalidOperationException($"GetExtendedTcpTable failed: {result}");
 
@@ -62,7 +62,7 @@ internal static class IpHelperTables
             {
                 // Each row is six 4-byte fields, 24 bytes: for i = 2 the row starts at 4 + 48 =
                 // 52, with state at 52 and pid at 72.
-                var offset = nint.Size == 8 ? 4 + (i * 24) : 4 + (i * 24);
+                var offset = IntPtr.Size == 8 ? 4 + (i * 24) : 4 + (i * 24);
                 var state = Marshal.ReadInt32(ptr, offset);
                 // The address is read as a little-endian uint, and GetBytes writes it back in the
                 // same memory order, so the network-order bytes reach IPAddress unchanged: C0 A8
@@ -88,18 +88,18 @@ internal static class IpHelperTables
         {
             // ptr stays zero when a call fails before allocation, so only an allocated buffer is
             // freed.
-            if (ptr != nint.Zero)
+            if (ptr != IntPtr.Zero)
                 Marshal.FreeHGlobal(ptr);
         }
     }
 
     public static IReadOnlyList<UdpEndpoint> GetUdp4()
     {
-        var ptr = nint.Zero;
+        var ptr = IntPtr.Zero;
         try
         {
             var size = 0;
-            var result = GetExtendedUdpTable(nint.Zero, ref size, true, AF_INET, UDP_TABLE_OWNER_PID, 0);
+            var result = GetExtendedUdpTable(IntPtr.Zero, ref size, true, AF_INET, UDP_TABLE_OWNER_PID, 0);
             if (result != ERROR_INSUFFICIENT_BUFFER && result != 0)
                 throw new InvalidOperationException($"GetExtendedUdpTable failed: {result}");
 
@@ -125,18 +125,18 @@ internal static class IpHelperTables
         }
         finally
         {
-            if (ptr != nint.Zero)
+            if (ptr != IntPtr.Zero)
                 Marshal.FreeHGlobal(ptr);
         }
     }
 
     public static IReadOnlyList<TcpEndpoint> GetTcp6()
     {
-        var ptr = nint.Zero;
+        var ptr = IntPtr.Zero;
         try
         {
             var size = 0;
-            var result = GetExtendedTcpTable(nint.Zero, ref size, true, AF_INET6, TCP_TABLE_OWNER_PID_ALL, 0);
+            var result = GetExtendedTcpTable(IntPtr.Zero, ref size, true, AF_INET6, TCP_TABLE_OWNER_PID_ALL, 0);
             if (result != ERROR_INSUFFICIENT_BUFFER && result != 0)
                 throw new InvalidOperationException($"GetExtendedTcpTable IPv6 failed: {result}");
 
@@ -159,10 +159,10 @@ internal static class IpHelperTables
                 // port at 44, state at 48 and pid at 52.
                 var offset = 4 + (i * 56);
                 var localAddrBytes = new byte[16];
-                Marshal.Copy(nint.Add(ptr, offset), localAddrBytes, 0, 16);
+                Marshal.Copy(IntPtr.Add(ptr, offset), localAddrBytes, 0, 16);
                 var localPort = (uint)Marshal.ReadInt32(ptr, offset + 20);
                 var remoteAddrBytes = new byte[16];
-                Marshal.Copy(nint.Add(ptr, offset + 24), remoteAddrBytes, 0, 16);
+                Marshal.Copy(IntPtr.Add(ptr, offset + 24), remoteAddrBytes, 0, 16);
                 var remotePort = (uint)Marshal.ReadInt32(ptr, offset + 44);
                 var state = Marshal.ReadInt32(ptr, offset + 48);
                 var pid = Marshal.ReadInt32(ptr, offset + 52);
@@ -180,18 +180,18 @@ internal static class IpHelperTables
         }
         finally
         {
-            if (ptr != nint.Zero)
+            if (ptr != IntPtr.Zero)
                 Marshal.FreeHGlobal(ptr);
         }
     }
 
     public static IReadOnlyList<UdpEndpoint> GetUdp6()
     {
-        var ptr = nint.Zero;
+        var ptr = IntPtr.Zero;
         try
         {
             var size = 0;
-            var result = GetExtendedUdpTable(nint.Zero, ref size, true, AF_INET6, UDP_TABLE_OWNER_PID, 0);
+            var result = GetExtendedUdpTable(IntPtr.Zero, ref size, true, AF_INET6, UDP_TABLE_OWNER_PID, 0);
             if (result != ERROR_INSUFFICIENT_BUFFER && result != 0)
                 throw new InvalidOperationException($"GetExtendedUdpTable IPv6 failed: {result}");
 
@@ -211,7 +211,7 @@ internal static class IpHelperTables
                 // pid at 24.
                 var offset = 4 + (i * 28);
                 var localAddrBytes = new byte[16];
-                Marshal.Copy(nint.Add(ptr, offset), localAddrBytes, 0, 16);
+                Marshal.Copy(IntPtr.Add(ptr, offset), localAddrBytes, 0, 16);
                 var localPort = (uint)Marshal.ReadInt32(ptr, offset + 20);
                 var pid = Marshal.ReadInt32(ptr, offset + 24);
 
@@ -222,7 +222,7 @@ internal static class IpHelperTables
         }
         finally
         {
-            if (ptr != nint.Zero)
+            if (ptr != IntPtr.Zero)
                 Marshal.FreeHGlobal(ptr);
         }
     }

@@ -127,7 +127,7 @@ internal static class NetworkDiagnosticsService
             throw new ArgumentException("Enter a hostname or IP address without a URL, path or port.");
         }
 
-        IPAddress[] addresses = await Dns.GetHostAddressesAsync(host, cancellation);
+        IPAddress[] addresses = await Dns.GetHostAddressesAsync(host).WaitAsync(cancellation);
         var output = new StringBuilder();
         output.AppendLine($"DNS LOOKUP  {host}");
         // This count covers the raw result, while the list below shows each distinct address only
@@ -167,7 +167,7 @@ internal static class NetworkDiagnosticsService
         }
         else
         {
-            IPAddress[] resolved = await Dns.GetHostAddressesAsync(host, cancellation);
+            IPAddress[] resolved = await Dns.GetHostAddressesAsync(host).WaitAsync(cancellation);
             // Prefers the first IPv4 result, then any address at all. An empty result throws, so
             // the ping loop always has a target.
             address = resolved.FirstOrDefault(x => x.AddressFamily == AddressFamily.InterNetwork)

@@ -86,13 +86,13 @@ internal static class NetworkHealthService
         // A missing gateway is Unknown rather than Attention. Unless another check needs
         // attention, the overall headline then becomes "More information is needed".
         if(gateway is null) results.Add(new("Local router", HealthLevel.Unknown, "No active gateway found", "Windows did not report a usable gateway. Check whether Wi-Fi or Ethernet is connected.", "No reported default gateway on an active adapter."));
-        else results.Add(await TryPingAsync("Local router", gateway.Value.gateway, 2, cancellationToken, "Adapter: " + gateway.Value.adapter.Name));
+        else results.Add(await TryPingAsync("Local router", gateway.Value.Gateway, 2, cancellationToken, "Adapter: " + gateway.Value.Adapter.Name));
         results.Add(await TryPingAsync("Internet test", IPAddress.Parse("1.1.1.1"), 3, cancellationToken, "Cloudflare public IP; ICMP only"));
         cancellationToken.ThrowIfCancellationRequested();
         // Cancellation is rethrown only when it comes from this token. Socket and argument errors
         // become an Attention item carrying the error message, and other exceptions propagate to
         // the caller.
-        try { var addresses = await Dns.GetHostAddressesAsync("example.com", cancellationToken); results.Add(SummarizeDns(addresses.Length)); }
+        try { var addresses = await Dns.GetHostAddressesAsync("example.com").WaitAsync(cancellationToken); results.Add(SummarizeDns(addresses.Length)); }
         catch(OperationCanceledException) when(cancellationToken.IsCancellationRequested) { throw; }
         catch(Exception ex) when(ex is SocketException or ArgumentException) { results.Add(SummarizeDns(0, ex.Message)); }
         return new(results, adapters, DateTime.Now);
