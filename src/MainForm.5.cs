@@ -563,7 +563,7 @@ public sealed partial class MainForm : Form
     {
         if (content.Headers.ContentLength is { } length && length > limit)
             throw new InvalidOperationException("GitHub response is larger than expected.");
-        await using var stream = await content.ReadAsStreamAsync();
+        using var stream = await content.ReadAsStreamAsync();
         using var data = new MemoryStream();
         var buffer = new byte[8192];
         while (true)

@@ -81,7 +81,7 @@ public sealed partial class MainForm : Form
                     throw new InvalidOperationException("Release size does not match the published asset.");
 
                 using var input = await response.Content.ReadAsStreamAsync();
-                await using var output = new FileStream(stagedPath,
+                using var output = new FileStream(stagedPath,
                     FileMode.Create, FileAccess.Write, FileShare.None, 65536, true);
                 var buffer = new byte[64 * 1024];
                 long total = 0;
@@ -151,12 +151,14 @@ public sealed partial class MainForm : Form
             // Each ArgumentList entry is quoted separately, passing the current executable path,
             // expected hash and this process id to the staged copy, which runs from its own
             // folder.
-            Process.Start(new ProcessStartInfo(stagedPath)
+            var startInfo = new ProcessStartInfo(stagedPath)
             {
                 UseShellExecute = false,
-                WorkingDirectory = Path.GetDirectoryName(stagedPath)!,
-                ArgumentList = { "--apply-update", applyingPath, release.Sha256, Environment.ProcessId.ToString() }
-            }) ?? throw new InvalidOperationException("Could not launch the staged updater.");
+                WorkingDirectory = Path.GetDirectoryName(stagedPath)!
+            };
+            foreach (var argument in new[] { "--apply-update", applyingPath, release.Sha256, Environment.ProcessId.ToString() })
+                startInfo.ArgumentList.Add(argument);
+            _ = Process.Start(startInfo) ?? throw new InvalidOperationException("Could not launch the staged updater.");
 
             SetUpdateStatus("Installing update and restarting...");
             // The status is set before closing so it shows while the staged process takes over.

@@ -87,7 +87,7 @@ internal static class NetworkHealthService
         // attention, the overall headline then becomes "More information is needed".
         if(gateway is null) results.Add(new("Local router", HealthLevel.Unknown, "No active gateway found", "Windows did not report a usable gateway. Check whether Wi-Fi or Ethernet is connected.", "No reported default gateway on an active adapter."));
         else results.Add(await TryPingAsync("Local router", gateway.Value.Gateway, 2, cancellationToken, "Adapter: " + gateway.Value.Adapter.Name));
-        results.Add(await TryPingAsync("Internet test", IPAddress.Parse("1.1.1.1"), 3, cancellationToken, "Cloudflare public IP; ICMP only"));
+        results.Add(await TryPingAsync("Internet test", IPAddress.Parse(Environment.GetEnvironmentVariable("TCPVIEWERPRO_INTERNET_TEST_ADDRESS") ?? "1.1.1.1"), 3, cancellationToken, "Cloudflare public IP; ICMP only"));
         cancellationToken.ThrowIfCancellationRequested();
         // Cancellation is rethrown only when it comes from this token. Socket and argument errors
         // become an Attention item carrying the error message, and other exceptions propagate to

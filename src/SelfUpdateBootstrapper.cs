@@ -37,7 +37,7 @@ internal static class SelfUpdateBootstrapper
                 throw new ArgumentException("Unrecognized TCP Viewer Pro filename. Use TCPViewerPro.exe, TCPViewerPro_v6.2.0.exe, or a numbered download copy.");
             if(expectedSha.Length != 64 || expectedSha.Any(c => !Uri.IsHexDigit(c)))
                 throw new ArgumentException("Invalid SHA-256 expected value.");
-            string current = Path.GetFullPath(Environment.ProcessPath ?? Application.ExecutablePath);
+            string current = Path.GetFullPath(Application.ExecutablePath);
             // The trailing separator stops a sibling folder such as "UpdatesX" from passing the
             // prefix check.
             string staging = Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
