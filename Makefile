@@ -1,0 +1,20 @@
+# Builds the program for net48, the stand-ins beside it and the tests, and runs the tests under
+# Mono and Xvfb. `make run` starts the program under Xvfb with its stand-ins.
+OUT := bin/Release/net48
+TESTS := tests/TCPViewerPro.Tests/bin/Release/net48
+RUNNER := $(HOME)/.nuget/packages/xunit.runner.console/2.9.3/tools/net452/xunit.console.exe
+DISPLAY_CMD := xvfb-run -a -s "-screen 0 1500x900x24"
+
+.PHONY: build check run
+build:
+	dotnet build TCPViewerPro.csproj -c Release -nologo -v q
+	dotnet build tests/TCPViewerPro.Tests/TCPViewerPro.Tests.csproj -c Release -nologo -v q
+	gcc -shared -fPIC -O2 -Wall -o $(OUT)/libiphlpapi.so stubs/iphlpapi/iphlpapi.c
+	cp stubs/netsh/netsh.exe $(OUT)/netsh.exe
+	cp $(OUT)/libiphlpapi.so $(OUT)/netsh.exe $(TESTS)/
+
+check: build
+	cd $(TESTS) && HOME=$$(mktemp -d) MONO_IOMAP=all $(DISPLAY_CMD) mono $(RUNNER) TCPViewerPro.Tests.dll -noshadow -parallel none
+
+run:
+	cd $(OUT) && MONO_IOMAP=all $(DISPLAY_CMD) mono TCPViewerPro.exe
