@@ -1,9 +1,12 @@
 # Builds the program for net48, the stand-ins beside it and the tests, and runs the tests under
-# Mono and Xvfb. `make run` starts the program under Xvfb with its stand-ins.
+# Mono and Xvfb. `make run` starts the program under Xvfb with its stand-ins, on loopback only.
 OUT := bin/Release/net48
 TESTS := tests/TCPViewerPro.Tests/bin/Release/net48
 RUNNER := $(HOME)/.nuget/packages/xunit.runner.console/2.9.3/tools/net452/xunit.console.exe
 DISPLAY_CMD := xvfb-run -a -s "-screen 0 1500x900x24"
+# The program checks for updates when it starts; it runs in a network namespace of its own with
+# loopback only, so that nothing leaves this machine. NET= runs it in the machine's own network.
+NET := unshare -n sh -c 'ip link set lo up && exec "$$@"' sh
 
 .PHONY: build check run
 build:
@@ -17,4 +20,4 @@ check: build
 	cd $(TESTS) && HOME=$$(mktemp -d) MONO_IOMAP=all $(DISPLAY_CMD) mono $(RUNNER) TCPViewerPro.Tests.dll -noshadow -parallel none
 
 run:
-	cd $(OUT) && MONO_IOMAP=all $(DISPLAY_CMD) mono TCPViewerPro.exe
+	cd $(OUT) && MONO_IOMAP=all $(NET) $(DISPLAY_CMD) mono TCPViewerPro.exe
