@@ -45,7 +45,8 @@ public sealed partial class MainForm : Form
     private readonly List<string> history = new();
     private readonly DataGridView grid = new();
     private readonly DataGridView processGrid = new();
-    private readonly BindingSource binding = new();
+    // The item type is known before the grid is bound, so the columns find their properties.
+    private readonly BindingSource binding = new() { DataSource = typeof(ConnectionRow) };
     private readonly TextBox search = new();
     private readonly ComboBox publisherFilterBox = new();
     private string activeFilter = "ALL";

@@ -90,7 +90,6 @@ public sealed partial class MainForm : Form
         columns.Left = 945; columns.Top = 45; columns.Width = 110;
         columns.Click += (_, _) => ShowColumnMenu(columns);
         filterStrip.Controls.AddRange([search, filter, publisherFilterBox, rate, visibleCount, exportBtn, dnsBtn, closeTcpBtn, blockIpBtn, killBtn, inspectBtn, group, columns]);
-        page.Controls.Add(filterStrip);
         ConfigureGrid(grid);
         // Columns are later looked up by these names ("Path", "Group"), so renaming one here
         // requires changing those lookups too.
@@ -139,6 +138,7 @@ public sealed partial class MainForm : Form
         detailsStrip.Controls.Add(detail);
         page.Controls.Add(grid);
         page.Controls.Add(detailsStrip);
+        page.Controls.Add(filterStrip);
         return page;
     }
 
