@@ -42,10 +42,13 @@ public class ConnectionsTests : IDisposable
     public void LiveListFiltersSearchesSortsAndGroups()
     {
         using var form = new MainForm();
+        form.BindingContext = new BindingContext();
         form.ReadSnapshot();
         var mine = form.Visible().Where(r => (int)r.Prop("Pid")! == Process.GetCurrentProcess().Id).ToList();
         Assert.Contains(mine, r => (int)r.Prop("LocalPort")! == ListenPort && (string)r.Prop("State")! == "LISTENING");
         Assert.Contains(mine, r => (int)r.Prop("LocalPort")! == ClientPort && (string)r.Prop("State")! == "ESTABLISHED" && (string)r.Prop("Protocol")! == "TCP");
+        var grid = form.Get<DataGridView>("grid");
+        Assert.Contains(grid.Rows.Cast<DataGridViewRow>(), r => Equals(r.Cells["LocalPort"].Value, ClientPort));
 
         form.Set("activeFilter", "UDP");
         form.Call("ApplyFilter");
@@ -62,7 +65,6 @@ public class ConnectionsTests : IDisposable
         Assert.DoesNotContain(form.Visible(), r => (int)r.Prop("Pid")! == Process.GetCurrentProcess().Id);
         form.Set("activePublisherFilter", "ALL PUBLISHERS");
 
-        var grid = form.Get<DataGridView>("grid");
         var header = new DataGridViewCellMouseEventArgs(grid.Columns["LocalPort"]!.Index, -1, 0, 0, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
         form.Call("SortConnectionHeader", grid, header);
         var ports = form.Visible().Select(r => (int)r.Prop("LocalPort")!).ToList();
