@@ -44,10 +44,14 @@ public class ConnectionsTests : IDisposable
         using var form = new MainForm();
         form.BindingContext = new BindingContext();
         form.ReadSnapshot();
+        var grid = form.Get<DataGridView>("grid");
+        // The form is not shown, so nothing lays the grid out; Mono's grid cannot move its current
+        // row in a grid with no rows on show.
+        grid.Dock = DockStyle.None;
+        grid.Size = new(1000, 500);
         var mine = form.Visible().Where(r => (int)r.Prop("Pid")! == Process.GetCurrentProcess().Id).ToList();
         Assert.Contains(mine, r => (int)r.Prop("LocalPort")! == ListenPort && (string)r.Prop("State")! == "LISTENING");
         Assert.Contains(mine, r => (int)r.Prop("LocalPort")! == ClientPort && (string)r.Prop("State")! == "ESTABLISHED" && (string)r.Prop("Protocol")! == "TCP");
-        var grid = form.Get<DataGridView>("grid");
         Assert.Contains(grid.Rows.Cast<DataGridViewRow>(), r => Equals(r.Cells["LocalPort"].Value, ClientPort));
 
         form.Set("activeFilter", "UDP");
