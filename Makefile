@@ -1,5 +1,6 @@
 # Builds the program for net48, the stand-ins beside it and the tests, and runs the tests under
-# Mono and Xvfb. `make run` starts the program under Xvfb with its stand-ins, on loopback only.
+# Mono and Xvfb, on loopback only. `make run` starts the program under Xvfb with its stand-ins,
+# on loopback only.
 OUT := bin/Release/net48
 TESTS := tests/TCPViewerPro.Tests/bin/Release/net48
 RUNNER := $(HOME)/.nuget/packages/xunit.runner.console/2.9.3/tools/net452/xunit.console.exe
@@ -17,7 +18,7 @@ build:
 	cp $(OUT)/libiphlpapi.so $(OUT)/netsh.exe $(TESTS)/
 
 check: build
-	cd $(TESTS) && HOME=$$(mktemp -d) MONO_IOMAP=all $(DISPLAY_CMD) mono $(RUNNER) TCPViewerPro.Tests.dll -noshadow -parallel none
+	cd $(TESTS) && HOME=$$(mktemp -d) MONO_IOMAP=all $(NET) $(DISPLAY_CMD) mono $(RUNNER) TCPViewerPro.Tests.dll -noshadow -parallel none
 
 run:
 	cd $(OUT) && MONO_IOMAP=all $(NET) $(DISPLAY_CMD) mono TCPViewerPro.exe

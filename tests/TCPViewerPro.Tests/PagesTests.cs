@@ -53,7 +53,8 @@ public class PagesTests
         using var other = Process.Start(new ProcessStartInfo("/bin/sleep", "30") { UseShellExecute = false })!;
         try
         {
-            var image = MainForm.TryReadImagePath(other.Id)!;
+            string image; // until the child has exec'd, its image is still mono's
+            while (!(image = MainForm.TryReadImagePath(other.Id) ?? "").EndsWith("sleep")) Thread.Sleep(10);
             var copies = UpdateInstanceGuard.FindOtherRunningCopies(image, Process.GetCurrentProcess().Id);
             Assert.Contains(other.Id, copies);
             Assert.Contains(other.Id.ToString(), UpdateInstanceGuard.BlockingMessage(copies, "sleep"));
