@@ -88,6 +88,9 @@ public sealed partial class MainForm : Form
         }
 
         grid.Columns["Group"]!.Visible = groupByProcess;
+        // Emptying the old list first moves the current row to a place every new list has; Mono's
+        // grid otherwise throws when the new list is shorter than the current row's index.
+        binding.Clear();
         binding.DataSource = materialized;
         // The first number counts rows after filtering; the total and the Verified Microsoft count
         // both come from the whole snapshot, not the filtered view.

@@ -58,7 +58,9 @@ public class ConnectionsTests : IDisposable
         form.Call("ApplyFilter");
         Assert.All(form.Visible(), r => Assert.Equal("UDP", r.Prop("Protocol")));
         form.Set("activeFilter", "ALL");
-
+        form.Call("ApplyFilter");
+        // The last row is current, so the search leaves fewer rows than its index.
+        grid.CurrentCell = grid.Rows[grid.Rows.Count - 1].Cells["Process"];
         form.Get<TextBox>("search").Text = ClientPort.ToString();
         Assert.All(form.Visible(), r => Assert.Contains(ClientPort.ToString(), $"{r.Prop("LocalPort")} {r.Prop("RemotePort")} {r.Prop("Pid")} {r.Prop("Path")}"));
         form.Get<TextBox>("search").Text = "";
