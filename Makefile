@@ -10,7 +10,7 @@ DISPLAY_CMD := xvfb-run -a -s "-screen 0 1500x900x24"
 NET := unshare -n sh -c 'ip link set lo up && exec "$$@"' sh
 # The tests' namespace also has a mount namespace of its own, in which tests/hosts points GitHub's
 # names at the release stand-in on loopback.
-TEST_NET := unshare -n -m sh -c 'ip link set lo up && mount --bind tests/hosts /etc/hosts && exec "$$@"' sh
+TEST_NET := unshare -n -m sh -c 'ip link set lo up && mount --bind "$(CURDIR)/tests/hosts" /etc/hosts && exec "$$@"' sh
 
 .PHONY: build check run
 build:
@@ -21,7 +21,7 @@ build:
 	cp $(OUT)/libiphlpapi.so $(OUT)/netsh.exe $(TESTS)/
 
 check: build
-	HOME=$$(mktemp -d) MONO_IOMAP=all $(TEST_NET) sh -c 'cd $(TESTS) && exec "$$@"' sh $(DISPLAY_CMD) mono $(RUNNER) TCPViewerPro.Tests.dll -noshadow -parallel none
+	cd $(TESTS) && HOME=$$(mktemp -d) MONO_IOMAP=all $(TEST_NET) $(DISPLAY_CMD) mono $(RUNNER) TCPViewerPro.Tests.dll -noshadow -parallel none
 
 run:
 	cd $(OUT) && MONO_IOMAP=all $(NET) $(DISPLAY_CMD) mono TCPViewerPro.exe
