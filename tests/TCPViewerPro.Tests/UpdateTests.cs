@@ -36,31 +36,30 @@ public class UpdateTests : IDisposable
     }
 
     [Fact]
-    public async Task ReleaseChecksRefuseABadTagASmallFileAndAWrongDigest()
+    public void ReleaseChecksRefuseABadTagASmallFileAndAWrongDigest()
     {
         using var form = new MainForm();
-        // Nothing pumps the form's messages here, so the awaits must not return through them.
-        SynchronizationContext.SetSynchronizationContext(null);
-        async Task<object> Find()
+        // The updater runs off this thread and is waited for: nothing pumps the form's messages
+        // here, so no await may return through them.
+        object Run(string method, params object[] args)
         {
-            var task = (Task)form.Call("FindLatestReleaseAsync", "o/r")!;
-            await task;
+            Task task = null!;
+            Task.Run(() => task = (Task)form.Call(method, args)!).GetAwaiter().GetResult();
             return task.GetType().GetProperty("Result")!.GetValue(task)!;
         }
 
         Publish("v1.2", 60_000);
-        Assert.Contains("vMAJOR.MINOR.PATCH", (await Assert.ThrowsAsync<InvalidOperationException>(Find)).Message);
+        Assert.Contains("vMAJOR.MINOR.PATCH", Assert.Throws<InvalidOperationException>(() => Run("FindLatestReleaseAsync", "o/r")).Message);
         Publish("v9.0.0", 49_999);
-        Assert.Contains("size", (await Assert.ThrowsAsync<InvalidOperationException>(Find)).Message);
+        Assert.Contains("size", Assert.Throws<InvalidOperationException>(() => Run("FindLatestReleaseAsync", "o/r")).Message);
 
         Publish("v9.0.0", 60_000);
-        var found = await Find();
+        var found = Run("FindLatestReleaseAsync", "o/r");
         Assert.Equal(new Version(9, 0, 0), found.Prop("Version"));
         // The asset changes after its digest was published.
         var bytes = File.ReadAllBytes(Path.Combine(release, "TCPViewerPro.exe"));
         bytes[^1] ^= 0xff;
         File.WriteAllBytes(Path.Combine(release, "TCPViewerPro.exe"), bytes);
-        var mismatch = await Assert.ThrowsAsync<InvalidOperationException>(() => (Task)form.Call("DownloadAndStageUpdateAsync", found, "o/r")!);
-        Assert.Contains("Checksum mismatch", mismatch.Message);
+        Assert.Contains("Checksum mismatch", Assert.Throws<InvalidOperationException>(() => Run("DownloadAndStageUpdateAsync", found, "o/r")).Message);
     }
 }
