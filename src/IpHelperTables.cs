@@ -1,8 +1,9 @@
 /*
  * Reads the system's IPv4 and IPv6 TCP and UDP connection tables through the IP Helper API and
  * turns each native row into a TcpEndpoint or UdpEndpoint record. It can also ask the system to
- * drop an IPv4 TCP connection. Each Get method calls the native function twice, first to learn the
- * buffer size and then to fill an unmanaged buffer. It then walks the rows at fixed byte offsets
+ * drop an IPv4 TCP connection. Each Get method calls the native function first to learn the
+ * buffer size and then to fill an unmanaged buffer, grown and filled again while the table outgrows
+ * it. It then walks the rows at fixed byte offsets
  * and frees the buffer in finally. Ports arrive in network byte order and pass through DecodePort,
  * while CloseTcp4 reverses this with HostToNetworkPort before filling MibTcpRow.
  */
@@ -49,9 +50,10 @@ internal static class IpHelperTables
                 throw new InvalidOperationException($"GetExtendedTcpTable failed: {result}");
 
             ptr = Marshal.AllocHGlobal(size);
-            // If the table grows between the two calls, the buffer is too small, this returns
-            // non-zero and the method throws instead of retrying.
-            result = GetExtendedTcpTable(ptr, ref size, true, AF_INET, TCP_TABLE_OWNER_PID_ALL, 0);
+            // If the table grows between the two calls, the buffer is too small and the call writes
+            // the larger size into size, so the buffer grows to it and the call is made again.
+            while ((result = GetExtendedTcpTable(ptr, ref size, true, AF_INET, TCP_TABLE_OWNER_PID_ALL, 0)) == ERROR_INSUFFICIENT_BUFFER)
+                ptr = Marshal.ReAllocHGlobal(ptr, (IntPtr)size);
             if (result != 0)
                 throw new InvalidOperationException($"GetExtendedTcpTable failed: {result}");
 
@@ -104,7 +106,8 @@ internal static class IpHelperTables
                 throw new InvalidOperationException($"GetExtendedUdpTable failed: {result}");
 
             ptr = Marshal.AllocHGlobal(size);
-            result = GetExtendedUdpTable(ptr, ref size, true, AF_INET, UDP_TABLE_OWNER_PID, 0);
+            while ((result = GetExtendedUdpTable(ptr, ref size, true, AF_INET, UDP_TABLE_OWNER_PID, 0)) == ERROR_INSUFFICIENT_BUFFER)
+                ptr = Marshal.ReAllocHGlobal(ptr, (IntPtr)size);
             if (result != 0)
                 throw new InvalidOperationException($"GetExtendedUdpTable failed: {result}");
 
@@ -146,7 +149,8 @@ internal static class IpHelperTables
                 return Array.Empty<TcpEndpoint>();
 
             ptr = Marshal.AllocHGlobal(size);
-            result = GetExtendedTcpTable(ptr, ref size, true, AF_INET6, TCP_TABLE_OWNER_PID_ALL, 0);
+            while ((result = GetExtendedTcpTable(ptr, ref size, true, AF_INET6, TCP_TABLE_OWNER_PID_ALL, 0)) == ERROR_INSUFFICIENT_BUFFER)
+                ptr = Marshal.ReAllocHGlobal(ptr, (IntPtr)size);
             if (result != 0)
                 throw new InvalidOperationException($"GetExtendedTcpTable IPv6 failed: {result}");
 
@@ -199,7 +203,8 @@ internal static class IpHelperTables
                 return Array.Empty<UdpEndpoint>();
 
             ptr = Marshal.AllocHGlobal(size);
-            result = GetExtendedUdpTable(ptr, ref size, true, AF_INET6, UDP_TABLE_OWNER_PID, 0);
+            while ((result = GetExtendedUdpTable(ptr, ref size, true, AF_INET6, UDP_TABLE_OWNER_PID, 0)) == ERROR_INSUFFICIENT_BUFFER)
+                ptr = Marshal.ReAllocHGlobal(ptr, (IntPtr)size);
             if (result != 0)
                 throw new InvalidOperationException($"GetExtendedUdpTable IPv6 failed: {result}");
 
