@@ -256,12 +256,12 @@ public sealed partial class MainForm : Form
     /// <summary>
     /// Runs RefreshData(false) on each event it is attached to.
     /// </summary>
-    void cb(object? a, EventArgs b) => RefreshData(false);
+    void RefreshOnTick(object? sender, EventArgs e) => RefreshData(false);
     /// <summary>
     /// Refreshes at once, then starts the timer, so the first refresh does not wait a full
     /// interval.
     /// </summary>
-    void cc(object? a, EventArgs b)
+    void RefreshAndStartTimer(object? sender, EventArgs e)
     {
         RefreshData(false);
         timer.Start();
@@ -270,13 +270,13 @@ public sealed partial class MainForm : Form
     /// <summary>
     /// async void lets the update check run as an event handler without blocking the UI thread.
     /// </summary>
-    async void cd(object? a, EventArgs b) => await AutoCheckForUpdatesAsync();
+    async void AutoCheckForUpdatesOnShown(object? sender, EventArgs e) => await AutoCheckForUpdatesAsync();
 
     /// <summary>
     /// Both timers stop before the layout is saved, so neither fires during or after the final
     /// save.
     /// </summary>
-    void ce(object? a, System.Windows.Forms.FormClosingEventArgs b)
+    void StopTimersAndSaveLayout(object? sender, FormClosingEventArgs e)
     {
         timer.Stop();
         layoutSaveTimer.Stop();
