@@ -64,7 +64,7 @@ internal static class IpHelperTables
             {
                 // Each row is six 4-byte fields, 24 bytes: for i = 2 the row starts at 4 + 48 =
                 // 52, with state at 52 and pid at 72.
-                var offset = IntPtr.Size == 8 ? 4 + (i * 24) : 4 + (i * 24);
+                var offset = 4 + (i * 24);
                 var state = Marshal.ReadInt32(ptr, offset);
                 // The address is read as a little-endian uint, and GetBytes writes it back in the
                 // same memory order, so the network-order bytes reach IPAddress unchanged: C0 A8
@@ -267,7 +267,7 @@ internal static class IpHelperTables
     /// turns 0x5000 into 80. The ushort cast keeps ports above 32767 positive, so 0x50C3 decodes to
     /// 50000.
     /// </summary>
-    private static int DecodePort(uint networkOrderPort) => (ushort)IPAddress.NetworkToHostOrder((short)(ushort)(networkOrderPort & 0xFFFF));
+    private static int DecodePort(uint networkOrderPort) => (ushort)IPAddress.NetworkToHostOrder((short)(networkOrderPort & 0xFFFF));
 
     /// <summary>
     /// Codes 1 to 12 follow the state numbering of the native rows; any other value, such as 0,
