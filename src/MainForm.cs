@@ -94,19 +94,19 @@ public sealed partial class MainForm : Form
         // here does not run applyFilter during construction.
         filterBox.Items.AddRange(filters); filterBox.SelectedIndex = 0;
         filterBox.SelectedIndexChanged += (_, _) => applyFilter();
-        var export_button = Button("EXPORT CSV", green, bg); export_button.Location = new Point(470, 81); export_button.Size = new Size(122, 34);
-        export_button.Click += (_, _) => export();
-        var copy_button = Button("COPY SELECTED", cyan, bg); copy_button.Location = new Point(602, 81); copy_button.Size = new Size(125, 34);
-        copy_button.Click += (_, _) => copy();
-        panel.Controls.AddRange(new Control[] { heading, info, searchBox, filterBox, export_button, copy_button });
+        var exportButton = Button("EXPORT CSV", green, bg); exportButton.Location = new Point(470, 81); exportButton.Size = new Size(122, 34);
+        exportButton.Click += (_, _) => export();
+        var copyButton = Button("COPY SELECTED", cyan, bg); copyButton.Location = new Point(602, 81); copyButton.Size = new Size(125, 34);
+        copyButton.Click += (_, _) => copy();
+        panel.Controls.AddRange(new Control[] { heading, info, searchBox, filterBox, exportButton, copyButton });
         if (showClear)
         {
-            var clear_button = Button("CLEAR LOG", Color.FromArgb(239, 174, 98), bg);
-            clear_button.Location = new Point(736, 81); clear_button.Size = new Size(113, 34);
+            var clearButton = Button("CLEAR LOG", Color.FromArgb(239, 174, 98), bg);
+            clearButton.Location = new Point(736, 81); clearButton.Size = new Size(113, 34);
             // The clear button calls ClearActivityHistory directly, which empties both views, not
             // just the one owning this header.
-            clear_button.Click += (_, _) => ClearActivityHistory();
-            panel.Controls.Add(clear_button);
+            clearButton.Click += (_, _) => ClearActivityHistory();
+            panel.Controls.Add(clearButton);
         }
         summaryLabel.Location = new Point(17, 124); summaryLabel.Size = new Size(625, 25); summaryLabel.ForeColor = muted; summaryLabel.Font = new Font("Segoe UI", 9f);
         matchesLabel.Location = new Point(646, 124); matchesLabel.Size = new Size(200, 25); matchesLabel.ForeColor = green; matchesLabel.TextAlign = ContentAlignment.MiddleRight; matchesLabel.Font = new Font("Segoe UI Semibold", 9f);
@@ -114,8 +114,8 @@ public sealed partial class MainForm : Form
         var tips = new ToolTip();
         tips.SetToolTip(searchBox, "Search the observations currently stored in this session.");
         tips.SetToolTip(filterBox, "Filters are local to this view and do not affect monitoring.");
-        tips.SetToolTip(export_button, "Saves the visible rows as CSV; nothing is uploaded.");
-        tips.SetToolTip(copy_button, "Copies the selected event to the Windows clipboard.");
+        tips.SetToolTip(exportButton, "Saves the visible rows as CSV; nothing is uploaded.");
+        tips.SetToolTip(copyButton, "Copies the selected event to the Windows clipboard.");
         return panel;
     }
 
