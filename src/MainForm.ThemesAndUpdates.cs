@@ -172,7 +172,7 @@ public sealed partial class MainForm : Form
     /// </summary>
     private void RecolorTree(Control control, ThemePalette before, ThemePalette after)
     {
-        if (control is not Button importButton || importButton.Text != "CHANGE COLOR")
+        if (control is not Button colorButton || colorButton.Text != "CHANGE COLOR")
         {
             control.BackColor = RemapColor(control.BackColor, before, after);
             control.ForeColor = RemapColor(control.ForeColor, before, after);
@@ -432,10 +432,10 @@ public sealed partial class MainForm : Form
             updatePrefs.LastCheckedExecutablePath = Path.GetFullPath(Application.ExecutablePath);
             updatePrefs.LastCheckedExecutableVersion = (typeof(MainForm).Assembly.GetName().Version ?? new Version(0, 0)).ToString();
             SaveUpdatePreferences();
-            var current = typeof(MainForm).Assembly.GetName().Version ?? new Version(0, 0);
-            if (release.Version <= current)
+            var installed = typeof(MainForm).Assembly.GetName().Version ?? new Version(0, 0);
+            if (release.Version <= installed)
             {
-                SetUpdateStatus($"Up to date (installed {current}; latest {release.Version}).");
+                SetUpdateStatus($"Up to date (installed {installed}; latest {release.Version}).");
                 if (!silent) MessageBox.Show(this, "You're running the latest published version.", "No update needed",
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
@@ -446,7 +446,7 @@ public sealed partial class MainForm : Form
             var targetExe = Application.ExecutablePath;
             var answer = MessageBox.Show(this,
                 $"New TCP Viewer Pro release: {release.Tag}\n" +
-                $"Installed: {current}\n\n" +
+                $"Installed: {installed}\n\n" +
                 $"Publisher: github.com/{repo}\n\n" +
                 $"{notes}\n\n" +
                 $"This file will be updated:\n{targetExe}\n\n" +
