@@ -1,6 +1,6 @@
 /*
  * The Security Center, Connection History, Settings and About pages, the simple health check view
- * of the diagnostics page, the connection-state colours kept as JSON at SettingsPath, and the
+ * of the diagnostics page, the connection-state colours kept as JSON at ColorSettingsPath, and the
  * keyboard shortcuts.
  */
 using System.Text.Json;
@@ -91,8 +91,8 @@ public sealed partial class MainForm : Form
     {
         try
         {
-            if (!File.Exists(SettingsPath)) return;
-            var data = JsonSerializer.Deserialize<ColorSettingsData>(File.ReadAllText(SettingsPath));
+            if (!File.Exists(ColorSettingsPath)) return;
+            var data = JsonSerializer.Deserialize<ColorSettingsData>(File.ReadAllText(ColorSettingsPath));
             if (data is null) return;
             foreach (var saved in data.Colors ?? new())
                 if (connectionColors.ContainsKey(saved.Key)) connectionColors[saved.Key] = Color.FromArgb(saved.Value);
@@ -105,9 +105,9 @@ public sealed partial class MainForm : Form
     {
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(ColorSettingsPath)!);
             var data = new ColorSettingsData { Colors = connectionColors.ToDictionary(c => c.Key, c => c.Value.ToArgb()), HighlightExe = highlightExe };
-            File.WriteAllText(SettingsPath, JsonSerializer.Serialize(data, new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(ColorSettingsPath, JsonSerializer.Serialize(data, new JsonSerializerOptions { WriteIndented = true }));
         }
         catch (Exception ex)
         {

@@ -29,7 +29,7 @@ public sealed partial class MainForm : Form
     /// Each settings group has its own JSON file in the same per-user folder under local
     /// application data.
     /// </summary>
-    static readonly string SettingsPath = Path.Combine(
+    static readonly string ColorSettingsPath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "TCPViewerPro", "colors.json");
 
