@@ -20,7 +20,7 @@ public sealed partial class MainForm : Form
 
     private sealed class ThemeSettingsData
     {
-        public string Theme { get; set; } = "Matrix Green";
+        public string Theme { get; set; } = GreenTheme;
     }
 
     private sealed class UpdatePreferences
