@@ -34,7 +34,7 @@ public sealed partial class MainForm:Form
         root.Controls.Add(layout);
 
         var header=new Panel{Dock=DockStyle.Fill,BackColor=panel};
-        header.Controls.Add(new Label{Text="ADVANCED NETWORK TESTS",Font=new("Segoe UI Semibold",18),ForeColor=cyan,AutoSize=true,Location=new(13,6)});
+        header.Controls.Add(new Label{Text="ADVANCED NETWORK TESTS",Font=new("Segoe UI Semibold",18),ForeColor=accent,AutoSize=true,Location=new(13,6)});
         header.Controls.Add(new Label{
             Text="Ping • DNS resolution • Gateway reachability • Local adapters  |  Tests run only when requested",
             ForeColor=muted,AutoSize=true,Location=new(16,45),Font=new("Segoe UI",9)
@@ -64,13 +64,13 @@ public sealed partial class MainForm:Form
         // The lambdas read the text boxes when clicked, so edits made after the view is built are
         // used. The returned task is discarded because RunNetworkDiagnosticAsync writes its own
         // outcome to the results box.
-        AddAction("PING TEST",cyan,105,()=>_=RunNetworkDiagnosticAsync("PING TEST",c=>NetworkDiagnosticsService.PingAsync(diagnosticPingHost.Text,3,c)));
+        AddAction("PING TEST",accent,105,()=>_=RunNetworkDiagnosticAsync("PING TEST",c=>NetworkDiagnosticsService.PingAsync(diagnosticPingHost.Text,3,c)));
         AddAction("DNS LOOKUP",green,112,()=>_=RunNetworkDiagnosticAsync("DNS LOOKUP",c=>NetworkDiagnosticsService.LookupDnsAsync(diagnosticDnsHost.Text,c)));
         // Uses diagnosticAdapters, the snapshot last stored by LoadNetworkAdaptersAsync, not a
         // fresh query. Run REFRESH ADAPTERS or RUN ALL first to test the current gateways.
-        AddAction("GATEWAY TEST",cyan,125,()=>_=RunNetworkDiagnosticAsync("GATEWAY TEST",c=>NetworkDiagnosticsService.PingGatewayAsync(diagnosticAdapters,c)));
+        AddAction("GATEWAY TEST",accent,125,()=>_=RunNetworkDiagnosticAsync("GATEWAY TEST",c=>NetworkDiagnosticsService.PingGatewayAsync(diagnosticAdapters,c)));
         AddAction("REFRESH ADAPTERS",green,151,()=>_=RunNetworkDiagnosticAsync("REFRESH ADAPTERS",async c=>NetworkDiagnosticsService.FormatAdapterReport(await LoadNetworkAdaptersAsync(c))));
-        AddAction("RUN ALL",cyan,90,()=>_=RunNetworkDiagnosticAsync("ALL NETWORK DIAGNOSTICS",RunAllNetworkDiagnosticsAsync));
+        AddAction("RUN ALL",accent,90,()=>_=RunNetworkDiagnosticAsync("ALL NETWORK DIAGNOSTICS",RunAllNetworkDiagnosticsAsync));
 
         diagnosticCancelButton=Button("CANCEL",Color.FromArgb(255,190,90),bg);
         diagnosticCancelButton.Width=88;diagnosticCancelButton.Height=33;diagnosticCancelButton.Margin=new(0,1,6,0);
@@ -82,11 +82,11 @@ public sealed partial class MainForm:Form
 
         var outputPanel=new Panel{Dock=DockStyle.Fill,BackColor=panel,Padding=new(4)};
         var outputHeader=new Panel{Dock=DockStyle.Top,Height=36,BackColor=panel};
-        outputHeader.Controls.Add(new Label{Text="TEST RESULTS",AutoSize=true,Font=new("Consolas",9,FontStyle.Bold),ForeColor=cyan,Location=new(9,10)});
+        outputHeader.Controls.Add(new Label{Text="TEST RESULTS",AutoSize=true,Font=new("Consolas",9,FontStyle.Bold),ForeColor=accent,Location=new(9,10)});
         diagnosticStatus.Text="Ready • No diagnostics have been run";
         diagnosticStatus.AutoSize=false;diagnosticStatus.ForeColor=muted;diagnosticStatus.Location=new(125,10);diagnosticStatus.Width=320;
         outputHeader.Controls.Add(diagnosticStatus);
-        var copy=Button("COPY REPORT",cyan,bg);copy.Width=118;copy.Height=28;copy.Anchor=AnchorStyles.Top|AnchorStyles.Right;
+        var copy=Button("COPY REPORT",accent,bg);copy.Width=118;copy.Height=28;copy.Anchor=AnchorStyles.Top|AnchorStyles.Right;
         copy.Click+=(_,_)=>Clipboard.SetText(ComposeDiagnosticsReport());
         var save=Button("SAVE REPORT",green,bg);save.Width=114;save.Height=28;save.Anchor=AnchorStyles.Top|AnchorStyles.Right;
         save.Click+=(_,_)=>SaveNetworkDiagnosticsReport();
@@ -101,7 +101,7 @@ public sealed partial class MainForm:Form
         };
 
         diagnosticOutput.ReadOnly=true;diagnosticOutput.Dock=DockStyle.Fill;diagnosticOutput.BorderStyle=BorderStyle.None;
-        diagnosticOutput.BackColor=panel2;diagnosticOutput.ForeColor=Color.Gainsboro;diagnosticOutput.Font=new("Consolas",9);
+        diagnosticOutput.BackColor=raisedPanel;diagnosticOutput.ForeColor=Color.Gainsboro;diagnosticOutput.Font=new("Consolas",9);
         diagnosticOutput.WordWrap=false;diagnosticOutput.DetectUrls=false;diagnosticOutput.ScrollBars=RichTextBoxScrollBars.Both;
         diagnosticOutput.Text="Detailed test results appear here. Run a test above to begin.";
         // The Fill text box is added before the Top header. WinForms docks the last-added control
@@ -110,7 +110,7 @@ public sealed partial class MainForm:Form
         layout.Controls.Add(outputPanel,0,3);
 
         var adaptersPanel=new Panel{Dock=DockStyle.Fill,BackColor=panel,Padding=new(4)};
-        var adaptersTitle=new Label{Text="NETWORK ADAPTERS  •  WINDOWS-REPORTED INFORMATION",Dock=DockStyle.Top,Height=32,Padding=new(9,7,0,0),Font=new("Consolas",9,FontStyle.Bold),ForeColor=cyan};
+        var adaptersTitle=new Label{Text="NETWORK ADAPTERS  •  WINDOWS-REPORTED INFORMATION",Dock=DockStyle.Top,Height=32,Padding=new(9,7,0,0),Font=new("Consolas",9,FontStyle.Bold),ForeColor=accent};
         ConfigureGrid(diagnosticAdaptersGrid);
         // DataPropertyName must match a property name on AdapterSnapshot for the column to fill
         // when the grid is bound.
@@ -296,12 +296,12 @@ public sealed partial class MainForm:Form
         page.Controls.Add(layout);
 
         var header=new Panel{Dock=DockStyle.Fill,BackColor=panel};
-        header.Controls.Add(new Label{Text="NETWORK DIAGNOSTICS",ForeColor=cyan,Font=new("Segoe UI Semibold",16.5F),AutoSize=true,Location=new(12,6)});
+        header.Controls.Add(new Label{Text="NETWORK DIAGNOSTICS",ForeColor=accent,Font=new("Segoe UI Semibold",16.5F),AutoSize=true,Location=new(12,6)});
         header.Controls.Add(new Label{
             Text="Simple guidance for everyone  •  Advanced details for IT technicians",
             ForeColor=muted,AutoSize=true,Location=new(14,39)
         });
-        simpleModeButton=Button("SIMPLE",cyan,bg);advancedModeButton=Button("ADVANCED",panel2,Color.White);
+        simpleModeButton=Button("SIMPLE",accent,bg);advancedModeButton=Button("ADVANCED",raisedPanel,Color.White);
         simpleModeButton.Width=104;advancedModeButton.Width=112;simpleModeButton.Height=advancedModeButton.Height=32;
         simpleModeButton.Anchor=advancedModeButton.Anchor=AnchorStyles.Top|AnchorStyles.Right;
         simpleModeButton.Click+=(_,_)=>SetDiagnosticMode(false);advancedModeButton.Click+=(_,_)=>SetDiagnosticMode(true);
@@ -338,13 +338,13 @@ public sealed partial class MainForm:Form
         diagnosticSimpleView.Visible=!advanced;
         if(advanced)diagnosticAdvancedView.BringToFront();else diagnosticSimpleView.BringToFront();
         // Skips the recoloring if the toggle buttons have not been created yet. The active button
-        // gets the cyan background with dark text, and the inactive one gets panel2 with white
-        // text.
+        // gets the accent background with dark text, and the inactive one gets raisedPanel with
+        // white text.
         if(simpleModeButton!=null&&advancedModeButton!=null)
         {
-            simpleModeButton.BackColor=advanced?panel2:cyan;
+            simpleModeButton.BackColor=advanced?raisedPanel:accent;
             simpleModeButton.ForeColor=advanced?Color.White:bg;
-            advancedModeButton.BackColor=advanced?cyan:panel2;
+            advancedModeButton.BackColor=advanced?accent:raisedPanel;
             advancedModeButton.ForeColor=advanced?bg:Color.White;
         }
     }

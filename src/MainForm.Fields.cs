@@ -18,8 +18,8 @@ public sealed partial class MainForm : Form
     private string activeTheme = GreenTheme;
     private Color bg = PaletteFor(GreenTheme).Background;
     private Color panel = PaletteFor(GreenTheme).Panel;
-    private Color panel2 = PaletteFor(GreenTheme).Raised;
-    private Color cyan = PaletteFor(GreenTheme).Accent;
+    private Color raisedPanel = PaletteFor(GreenTheme).Raised;
+    private Color accent = PaletteFor(GreenTheme).Accent;
     private Color green = PaletteFor(GreenTheme).SecondaryAccent;
     private Color muted = PaletteFor(GreenTheme).Muted;
 

@@ -219,7 +219,7 @@ public sealed partial class MainForm : Form
         {
             "State" when connectionColors.TryGetValue(value, out var state) => state,
             "PublisherCategory" => SignatureColor(value),
-            "Process" when highlightExe => cyan,
+            "Process" when highlightExe => accent,
             _ => null
         };
         if (color is null) return;
@@ -271,7 +271,7 @@ public sealed partial class MainForm : Form
             Font = Font,
             ShowInTaskbar = false
         };
-        var heading = new Label { Text = row.Process, Dock = DockStyle.Top, Height = 46, Padding = new Padding(14, 10, 0, 0), Font = new Font("Segoe UI Semibold", 15f), ForeColor = cyan, BackColor = panel };
+        var heading = new Label { Text = row.Process, Dock = DockStyle.Top, Height = 46, Padding = new Padding(14, 10, 0, 0), Font = new Font("Segoe UI Semibold", 15f), ForeColor = accent, BackColor = panel };
         var fields = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, BackColor = panel, Padding = new Padding(14, 6, 14, 6), AutoScroll = true };
         fields.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 165));
         fields.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
@@ -288,7 +288,7 @@ public sealed partial class MainForm : Form
             StyleText(box);
             fields.Controls.Add(box);
         }
-        var close = Button("CLOSE", cyan, bg);
+        var close = Button("CLOSE", accent, bg);
         close.Dock = DockStyle.Bottom;
         close.Click += (_, _) => dialog.Close();
         dialog.Controls.Add(fields);

@@ -45,7 +45,7 @@ public sealed partial class MainForm : Form
         {
             Text = "TCP VIEWER  /  PRO",
             Font = new Font("Segoe UI Semibold", 19),
-            ForeColor = cyan,
+            ForeColor = accent,
             AutoSize = true,
             Location = new Point(4, 4)
         };
@@ -64,7 +64,7 @@ public sealed partial class MainForm : Form
 
         // The manual refresh and the pause toggle are wired separately, so a manual refresh still
         // works while monitoring is paused.
-        Button refresh = Button("REFRESH", cyan, PaletteFor(activeTheme).DarkButton);
+        Button refresh = Button("REFRESH", accent, PaletteFor(activeTheme).DarkButton);
         refresh.Size = new Size(104, 34);
         refresh.Anchor = AnchorStyles.Top | AnchorStyles.Right;
         refresh.Click += (_, _) => RefreshData(true);
@@ -111,7 +111,7 @@ public sealed partial class MainForm : Form
         for (int i = 0; i < 4; i++)
             stats.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 25));
 
-        stats.Controls.Add(StatCard("TCP CONNECTIONS", tcpValue, cyan), 0, 0);
+        stats.Controls.Add(StatCard("TCP CONNECTIONS", tcpValue, accent), 0, 0);
         stats.Controls.Add(StatCard("UDP ENDPOINTS", udpValue, green), 1, 0);
         stats.Controls.Add(StatCard("LISTENING PORTS", listenValue, Color.FromArgb(255, 190, 90)), 2, 0);
         stats.Controls.Add(StatCard("ACTIVE PROCESSES", procValue, Color.FromArgb(180, 145, 255)), 3, 0);
@@ -174,7 +174,7 @@ public sealed partial class MainForm : Form
         Label nav = new()
         {
             Text = "WORKSPACE",
-            ForeColor = cyan,
+            ForeColor = accent,
             Font = new Font("Consolas", 9, FontStyle.Bold),
             Width = 185,
             Height = 32,
@@ -244,7 +244,7 @@ public sealed partial class MainForm : Form
         Label section = new()
         {
             Text = title,
-            ForeColor = cyan,
+            ForeColor = accent,
             Font = new Font("Consolas", 8.2f, FontStyle.Bold),
             Width = 186,
             Height = 32,
@@ -276,7 +276,7 @@ public sealed partial class MainForm : Form
             Margin = new Padding(2, 1, 0, 1)
         };
         nav.FlatAppearance.BorderSize = 0;
-        nav.FlatAppearance.MouseOverBackColor = panel2;
+        nav.FlatAppearance.MouseOverBackColor = raisedPanel;
         nav.Click += (_, _) => tabs.SelectedIndex = tabIndex;
         navButtons.Add(nav);
         navPanel.Controls.Add(nav);
@@ -290,8 +290,8 @@ public sealed partial class MainForm : Form
             // index. If no tab is selected (SelectedIndex is -1), no button matches and all of
             // them stay in the muted colors.
             bool selected = nav.Tag is int index && index == tabs.SelectedIndex;
-            nav.BackColor = selected ? panel2 : panel;
-            nav.ForeColor = selected ? cyan : muted;
+            nav.BackColor = selected ? raisedPanel : panel;
+            nav.ForeColor = selected ? accent : muted;
         }
     }
 
@@ -325,7 +325,7 @@ public sealed partial class MainForm : Form
         Label heading = new()
         {
             Text = title,
-            ForeColor = cyan,
+            ForeColor = accent,
             Font = new Font("Segoe UI Semibold", 20f),
             AutoSize = true,
             Location = new Point(22, 52)

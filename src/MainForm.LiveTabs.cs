@@ -26,14 +26,14 @@ public sealed partial class MainForm : Form
         StyleText(search);
         // Every keystroke reapplies the filter immediately; there is no debounce.
         search.TextChanged += (_, _) => ApplyFilter();
-        var filter = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 124, Left = 226, Top = 8, BackColor = panel2, ForeColor = Color.White };
+        var filter = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 124, Left = 226, Top = 8, BackColor = raisedPanel, ForeColor = Color.White };
         filter.Items.AddRange(["ALL", "TCP", "UDP", "LISTENING", "ESTABLISHED"]); filter.SelectedIndex = 0;
         // The selected item's text itself is stored in activeFilter, so renaming an item changes
         // the value ApplyFilter receives. SelectedIndex is set before this handler is attached, so
         // the initial selection does not trigger a filter pass.
         filter.SelectedIndexChanged += (_, _) => { activeFilter = filter.Text; ApplyFilter(); };
         publisherFilterBox.DropDownStyle = ComboBoxStyle.DropDownList;
-        publisherFilterBox.BackColor = panel2; publisherFilterBox.ForeColor = Color.White;
+        publisherFilterBox.BackColor = raisedPanel; publisherFilterBox.ForeColor = Color.White;
         publisherFilterBox.Width = 197; publisherFilterBox.Left = 362; publisherFilterBox.Top = 8;
         // As with the protocol filter, the default selection is made before the handler is
         // attached, so it does not call ApplyFilter.
@@ -46,7 +46,7 @@ public sealed partial class MainForm : Form
             Width = 99,
             Left = 570,
             Top = 8,
-            BackColor = panel2,
+            BackColor = raisedPanel,
             ForeColor = Color.White
         };
         rate.Items.AddRange(new object[] { "1 sec", "2 sec", "5 sec", "10 sec" });
@@ -68,7 +68,7 @@ public sealed partial class MainForm : Form
         // The Button helper gives every button a width of 120, so only the wider buttons below set
         // Width themselves.
         var exportBtn = Button("EXPORT CSV", green, bg); exportBtn.Left = 10; exportBtn.Top = 45; exportBtn.Click += (_, _) => ExportCsv();
-        var dnsBtn = Button("DNS LOOKUP", cyan, bg); dnsBtn.Left = 140; dnsBtn.Top = 45; dnsBtn.Click += async (_, _) => await LookupSelectedDns();
+        var dnsBtn = Button("DNS LOOKUP", accent, bg); dnsBtn.Left = 140; dnsBtn.Top = 45; dnsBtn.Click += async (_, _) => await LookupSelectedDns();
         var closeTcpBtn = Button("CLOSE TCP", Color.FromArgb(255, 190, 90), bg); closeTcpBtn.Left = 270; closeTcpBtn.Top = 45; closeTcpBtn.Click += (_, _) => CloseSelectedTcp();
         var blockIpBtn = Button("BLOCK REMOTE IP", Color.FromArgb(255, 105, 115), bg);
         blockIpBtn.Left = 400; blockIpBtn.Top = 45; blockIpBtn.Width = 145; blockIpBtn.Click += (_, _) => BlockSelectedIp();
@@ -86,7 +86,7 @@ public sealed partial class MainForm : Form
         // Toggling grouping counts as a layout change, so it is scheduled for saving along with
         // column widths and order.
         group.CheckedChanged += (_, _) => { groupByProcess = group.Checked; ApplyFilter(); ScheduleGridLayoutSave(); };
-        var columns = Button("COLUMNS", cyan, bg);
+        var columns = Button("COLUMNS", accent, bg);
         columns.Left = 945; columns.Top = 45; columns.Width = 110;
         columns.Click += (_, _) => ShowColumnMenu(columns);
         filterStrip.Controls.AddRange([search, filter, publisherFilterBox, rate, visibleCount, exportBtn, dnsBtn, closeTcpBtn, blockIpBtn, killBtn, inspectBtn, group, columns]);
@@ -202,7 +202,7 @@ public sealed partial class MainForm : Form
 
     private void StyleText(TextBox t)
     {
-        t.BackColor = panel2; t.ForeColor = Color.White; t.BorderStyle = BorderStyle.FixedSingle; t.Font = new Font("Segoe UI", 9f);
+        t.BackColor = raisedPanel; t.ForeColor = Color.White; t.BorderStyle = BorderStyle.FixedSingle; t.Font = new Font("Segoe UI", 9f);
     }
 
     private void ConfigureGrid(DataGridView g)
@@ -210,7 +210,7 @@ public sealed partial class MainForm : Form
         // Gridline, selection and alternate-row colours come from PaletteFor(activeTheme) at the
         // time the grid is configured.
         g.BackgroundColor = bg; g.BorderStyle = BorderStyle.None; g.GridColor = PaletteFor(activeTheme).GridLine; g.EnableHeadersVisualStyles = false;
-        g.ColumnHeadersDefaultCellStyle.BackColor = panel2; g.ColumnHeadersDefaultCellStyle.ForeColor = cyan; g.ColumnHeadersDefaultCellStyle.Font = new Font("Consolas", 8.5f, FontStyle.Bold);
+        g.ColumnHeadersDefaultCellStyle.BackColor = raisedPanel; g.ColumnHeadersDefaultCellStyle.ForeColor = accent; g.ColumnHeadersDefaultCellStyle.Font = new Font("Consolas", 8.5f, FontStyle.Bold);
         g.DefaultCellStyle.BackColor = panel; g.DefaultCellStyle.ForeColor = Color.Gainsboro; g.DefaultCellStyle.SelectionBackColor = PaletteFor(activeTheme).SelectedRow; g.DefaultCellStyle.SelectionForeColor = Color.White; g.AlternatingRowsDefaultCellStyle.BackColor = PaletteFor(activeTheme).AlternateRow;
         // AutoGenerateColumns is off, so only explicitly added columns appear; single full-row
         // selection means every action works on exactly one row.

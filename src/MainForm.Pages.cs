@@ -49,15 +49,15 @@ public sealed partial class MainForm : Form
     {
         var page = Page("SETTINGS");
         var scroll = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = panel, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(18, 10, 18, 12) };
-        scroll.Controls.Add(new Label { Text = "APPEARANCE", Font = new Font("Segoe UI Semibold", 17f), ForeColor = cyan, AutoSize = true, Margin = new Padding(4, 4, 4, 8) });
+        scroll.Controls.Add(new Label { Text = "APPEARANCE", Font = new Font("Segoe UI Semibold", 17f), ForeColor = accent, AutoSize = true, Margin = new Padding(4, 4, 4, 8) });
         scroll.Controls.Add(new Label { Text = "Theme (applied at once and kept for the next start):", ForeColor = Color.White, AutoSize = true, Margin = new Padding(4, 4, 4, 5) });
-        var themes = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 220, BackColor = panel2, ForeColor = Color.White, Margin = new Padding(4, 0, 4, 14) };
+        var themes = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 220, BackColor = raisedPanel, ForeColor = Color.White, Margin = new Padding(4, 0, 4, 14) };
         themes.Items.AddRange([GreenTheme, BlueTheme, DarkTheme]);
         themes.SelectedItem = activeTheme;
         themes.SelectedIndexChanged += (_, _) => ApplyTheme(themes.Text);
         scroll.Controls.Add(themes);
 
-        scroll.Controls.Add(new Label { Text = "CONNECTION STATE COLORS", Font = new Font("Consolas", 9, FontStyle.Bold), ForeColor = cyan, AutoSize = true, Margin = new Padding(4, 6, 4, 6) });
+        scroll.Controls.Add(new Label { Text = "CONNECTION STATE COLORS", Font = new Font("Consolas", 9, FontStyle.Bold), ForeColor = accent, AutoSize = true, Margin = new Padding(4, 6, 4, 6) });
         foreach (var state in connectionColors.Keys.ToList())
         {
             var row = new FlowLayoutPanel { Width = 420, Height = 40, WrapContents = false, BackColor = panel, Margin = new Padding(4, 0, 4, 2) };
@@ -121,7 +121,7 @@ public sealed partial class MainForm : Form
         TabPage tab = Page("ABOUT");
         Panel card = new() { BackColor = panel, Dock = DockStyle.Top, Height = 230, Padding = new Padding(22), Margin = new Padding(14) };
         card.Controls.Add(new Label { Text = "ABOUT", ForeColor = green, Font = new Font("Consolas", 9, FontStyle.Bold), AutoSize = true, Location = new Point(22, 22) });
-        card.Controls.Add(new Label { Text = "TCP VIEWER PRO", ForeColor = cyan, Font = new Font("Segoe UI Semibold", 20f), AutoSize = true, Location = new Point(22, 52) });
+        card.Controls.Add(new Label { Text = "TCP VIEWER PRO", ForeColor = accent, Font = new Font("Segoe UI Semibold", 20f), AutoSize = true, Location = new Point(22, 52) });
         card.Controls.Add(new Label { Text = "Version " + (typeof(MainForm).Assembly.GetName().Version?.ToString(3) ?? "?"), ForeColor = Color.White, Font = new Font("Segoe UI Semibold", 11f), AutoSize = true, Location = new Point(24, 94) });
         card.Controls.Add(new Label
         {
@@ -146,9 +146,9 @@ public sealed partial class MainForm : Form
     {
         var root = new Panel { Dock = DockStyle.Fill, BackColor = bg, Padding = new Padding(10, 5, 10, 8) };
         var header = new Panel { Dock = DockStyle.Top, Height = 118, BackColor = panel };
-        header.Controls.Add(new Label { Text = "SIMPLE HEALTH CHECK", Font = new Font("Segoe UI Semibold", 18), ForeColor = cyan, AutoSize = true, Location = new Point(13, 6) });
+        header.Controls.Add(new Label { Text = "SIMPLE HEALTH CHECK", Font = new Font("Segoe UI Semibold", 18), ForeColor = accent, AutoSize = true, Location = new Point(13, 6) });
         header.Controls.Add(new Label { Text = "Checks your router, an internet test server and a website name lookup, then explains what the results mean.", ForeColor = muted, AutoSize = true, Location = new Point(16, 45) });
-        var results = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = panel2, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(14, 10, 14, 10) };
+        var results = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = raisedPanel, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(14, 10, 14, 10) };
         string? report = null;
         void Line(string text, Color color, float size = 10f, FontStyle style = FontStyle.Regular) =>
             results.Controls.Add(new Label { Text = text, ForeColor = color, Font = new Font("Segoe UI", size, style), AutoSize = true, MaximumSize = new Size(900, 0), Margin = new Padding(3, 2, 3, 4) });
@@ -164,7 +164,7 @@ public sealed partial class MainForm : Form
             {
                 var result = await NetworkHealthService.CheckAsync(c);
                 results.Controls.Clear();
-                Line(result.Headline, cyan, 14f, FontStyle.Bold);
+                Line(result.Headline, accent, 14f, FontStyle.Bold);
                 Line(result.Explanation, muted);
                 foreach (var item in result.Items)
                 {
@@ -179,7 +179,7 @@ public sealed partial class MainForm : Form
         };
         simpleCancelButton = Button("CANCEL", Color.FromArgb(255, 190, 90), bg); simpleCancelButton.Location = new Point(196, 74); simpleCancelButton.Enabled = false;
         simpleCancelButton.Click += (_, _) => diagnosticCancellation?.Cancel();
-        var copy = Button("COPY REPORT", cyan, bg); copy.Location = new Point(326, 74);
+        var copy = Button("COPY REPORT", accent, bg); copy.Location = new Point(326, 74);
         copy.Click += (_, _) =>
         {
             if (report is null) { footer.Text = "Run the health check first."; return; }

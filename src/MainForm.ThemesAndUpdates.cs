@@ -45,7 +45,7 @@ public sealed partial class MainForm : Form
     /// old colours.
     /// </summary>
     private ThemePalette CurrentPalette() =>
-        new(bg, panel, panel2, cyan, green, muted,
+        new(bg, panel, raisedPanel, accent, green, muted,
             PaletteFor(activeTheme).GridLine, PaletteFor(activeTheme).AlternateRow,
             PaletteFor(activeTheme).SelectedRow, PaletteFor(activeTheme).DarkButton);
 
@@ -57,8 +57,8 @@ public sealed partial class MainForm : Form
     private void SetPalette(string name)
     {
         var palette = PaletteFor(name);
-        bg = palette.Background; panel = palette.Panel; panel2 = palette.Raised;
-        cyan = palette.Accent; green = palette.SecondaryAccent; muted = palette.Muted;
+        bg = palette.Background; panel = palette.Panel; raisedPanel = palette.Raised;
+        accent = palette.Accent; green = palette.SecondaryAccent; muted = palette.Muted;
         activeTheme = name;
     }
 
@@ -279,7 +279,7 @@ public sealed partial class MainForm : Form
         {
             Text = "APPLICATION UPDATES",
             Font = new Font("Segoe UI Semibold", 17f),
-            ForeColor = cyan,
+            ForeColor = accent,
             AutoSize = true,
             Margin = new Padding(4, 13, 4, 8)
         });
@@ -303,7 +303,7 @@ public sealed partial class MainForm : Form
         {
             Text = updatePrefs.Repository,
             Width = 340,
-            BackColor = panel2,
+            BackColor = raisedPanel,
             ForeColor = Color.White,
             BorderStyle = BorderStyle.FixedSingle,
             PlaceholderText = "example-owner/tcp-viewer-pro",
@@ -333,7 +333,7 @@ public sealed partial class MainForm : Form
         });
 
         var buttons = new FlowLayoutPanel { Width = 490, Height = 43, WrapContents = false, BackColor = panel, Margin = new Padding(4,2,4,6) };
-        var save = new Button { Text = "SAVE SOURCE", Width = 132, Height = 32, BackColor = panel2, ForeColor = cyan, FlatStyle = FlatStyle.Flat };
+        var save = new Button { Text = "SAVE SOURCE", Width = 132, Height = 32, BackColor = raisedPanel, ForeColor = accent, FlatStyle = FlatStyle.Flat };
         save.FlatAppearance.BorderSize = 0;
         save.Click += (_, _) =>
         {
@@ -355,7 +355,7 @@ public sealed partial class MainForm : Form
                 ? "Update source disabled. No automatic network requests will be made."
                 : $"Saved: {repo}. Click CHECK NOW to search for a new release.");
         };
-        var check = new Button { Text = "CHECK NOW", Width = 132, Height = 32, BackColor = panel2, ForeColor = green, FlatStyle = FlatStyle.Flat };
+        var check = new Button { Text = "CHECK NOW", Width = 132, Height = 32, BackColor = raisedPanel, ForeColor = green, FlatStyle = FlatStyle.Flat };
         check.FlatAppearance.BorderSize = 0;
         check.Click += async (_, _) =>
         {

@@ -83,20 +83,20 @@ public sealed partial class MainForm : Form
         // colour field. AutoScrollMinSize adds scrollbars once the strip is narrower than 890
         // pixels.
         var panel = new Panel { Dock = DockStyle.Top, Height = 164, BackColor = this.panel, AutoScroll = true, AutoScrollMinSize = new Size(890, 161) };
-        var heading = new Label { Text = title, Location = new Point(16, 9), Width = 835, Height = 37, Font = new Font("Segoe UI Semibold", 17), ForeColor = cyan, AutoEllipsis = true };
+        var heading = new Label { Text = title, Location = new Point(16, 9), Width = 835, Height = 37, Font = new Font("Segoe UI Semibold", 17), ForeColor = accent, AutoEllipsis = true };
         var info = new Label { Text = description, Location = new Point(17, 47), Width = 835, Height = 30, ForeColor = muted, Font = new Font("Segoe UI", 9.5f), AutoEllipsis = true };
         searchBox.Location = new Point(16, 83); searchBox.Size = new Size(254, 31); searchBox.PlaceholderText = searchPrompt; StyleText(searchBox);
         searchBox.TextChanged += (_, _) => applyFilter();
         filterBox.DropDownStyle = ComboBoxStyle.DropDownList;
         filterBox.Location = new Point(280, 83); filterBox.Size = new Size(180, 31);
-        filterBox.BackColor = panel2; filterBox.ForeColor = Color.White; filterBox.Font = new Font("Segoe UI", 9f);
+        filterBox.BackColor = raisedPanel; filterBox.ForeColor = Color.White; filterBox.Font = new Font("Segoe UI", 9f);
         // SelectedIndex is set before the change handler is attached, so choosing the first entry
         // here does not run applyFilter during construction.
         filterBox.Items.AddRange(filters); filterBox.SelectedIndex = 0;
         filterBox.SelectedIndexChanged += (_, _) => applyFilter();
         var exportButton = Button("EXPORT CSV", green, bg); exportButton.Location = new Point(470, 81); exportButton.Size = new Size(122, 34);
         exportButton.Click += (_, _) => export();
-        var copyButton = Button("COPY SELECTED", cyan, bg); copyButton.Location = new Point(602, 81); copyButton.Size = new Size(125, 34);
+        var copyButton = Button("COPY SELECTED", accent, bg); copyButton.Location = new Point(602, 81); copyButton.Size = new Size(125, 34);
         copyButton.Click += (_, _) => copy();
         panel.Controls.AddRange(new Control[] { heading, info, searchBox, filterBox, exportButton, copyButton });
         if (showClear)
