@@ -106,13 +106,13 @@ public sealed partial class MainForm : Form
                 {
                     // CurrentCell must be a visible cell, so the first visible column by display
                     // order is used rather than column 0.
-                    var firstCell = grid.Columns.Cast<DataGridViewColumn>()
+                    var firstColumn = grid.Columns.Cast<DataGridViewColumn>()
                         .Where(c => c.Visible)
                         .OrderBy(c => c.DisplayIndex)
                         .FirstOrDefault();
 
-                    if (firstCell is null) break;
-                    grid.CurrentCell = row.Cells[firstCell.Index];
+                    if (firstColumn is null) break;
+                    grid.CurrentCell = row.Cells[firstColumn.Index];
                     break;
                 }
             }
