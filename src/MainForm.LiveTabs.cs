@@ -279,11 +279,11 @@ public sealed partial class MainForm : Form
     {
         var rows = new List<ConnectionRow>();
         var processSnapshot = new Dictionary<int, ProcessMetadata>();
-        foreach (var t in IpHelperTables.GetTcp4()) { string state = IpHelperTables.TcpStateName(t.State); rows.Add(MakeRow("TCP", new IPEndPoint(t.LocalAddress, t.LocalPort), new IPEndPoint(t.RemoteAddress, t.RemotePort), state, t.Pid, processSnapshot)); }
+        foreach (var t in IpHelperTables.GetTcp4()) rows.Add(MakeRow("TCP", new IPEndPoint(t.LocalAddress, t.LocalPort), new IPEndPoint(t.RemoteAddress, t.RemotePort), IpHelperTables.TcpStateName(t.State), t.Pid, processSnapshot));
         // UDP entries have no remote peer, so the row gets an any-address remote with port 0 and
         // the state "BOUND".
         foreach (var u in IpHelperTables.GetUdp4()) rows.Add(MakeRow("UDP", new IPEndPoint(u.LocalAddress, u.LocalPort), new IPEndPoint(IPAddress.Any, 0), "BOUND", u.Pid, processSnapshot));
-        foreach (var t in IpHelperTables.GetTcp6()) { string state = IpHelperTables.TcpStateName(t.State); rows.Add(MakeRow("TCP", new IPEndPoint(t.LocalAddress, t.LocalPort), new IPEndPoint(t.RemoteAddress, t.RemotePort), state, t.Pid, processSnapshot)); }
+        foreach (var t in IpHelperTables.GetTcp6()) rows.Add(MakeRow("TCP", new IPEndPoint(t.LocalAddress, t.LocalPort), new IPEndPoint(t.RemoteAddress, t.RemotePort), IpHelperTables.TcpStateName(t.State), t.Pid, processSnapshot));
         foreach (var u in IpHelperTables.GetUdp6()) rows.Add(MakeRow("UDP", new IPEndPoint(u.LocalAddress, u.LocalPort), new IPEndPoint(IPAddress.IPv6Any, 0), "BOUND", u.Pid, processSnapshot));
         // Sorting is by protocol text ("TCP" before "UDP"), then state text ("ESTABLISHED" before
         // "LISTENING"), then local port numerically.
