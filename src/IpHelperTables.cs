@@ -3,9 +3,9 @@
  * turns each native row into a TcpEndpoint or UdpEndpoint record. It can also ask the system to
  * drop an IPv4 TCP connection. Each Get method calls the native function first to learn the
  * buffer size and then to fill an unmanaged buffer, grown and filled again while the table outgrows
- * it. It then walks the rows at fixed byte offsets
- * and frees the buffer in finally. Ports arrive in network byte order and pass through DecodePort,
- * while CloseTcp4 reverses this with HostToNetworkPort before filling MibTcpRow.
+ * it. It then walks the rows at fixed byte offsets and frees the buffer in finally. Ports arrive
+ * in network byte order and pass through DecodePort, while CloseTcp4 reverses this with
+ * HostToNetworkPort before filling MibTcpRow.
  */
 using System.Net;
 using System.Net.Sockets;
